@@ -271,6 +271,9 @@ public sealed class ReactiveScoreMod : IRenriMexModContext
         _director.AddSource(_violence!);
         _director.AddSource(_countdown!);
         _director.AddSource(_locus!);
+        WeatherSource.Trace = Log.Info;
+        _director.AddSource(new WeatherSource(MoodAxis.Dread));
+        if (WeatherSource.FeedsAsh(bound.Beds)) _director.AddSource(new WeatherSource(MoodAxis.Ash));
         foreach (var k in _knobs.Values) _director.AddSource(k);
         _director.BedChanged += (from, to) =>
         {
