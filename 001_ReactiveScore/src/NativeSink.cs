@@ -368,8 +368,9 @@ public sealed class NativeSink : IMusicSink
     public void PlayBed(string bedId, float targetGain, float fadeSeconds)
     {
         EnsureNodes();
-        // The same decision id never restarts the bed, even when its next take would differ.
-        if (_active >= 0 && _bedId[_active] == bedId)
+        // The same decision id never restarts a playing bed, even when its next take would differ;
+        // one that ended (a playlist track picked again) starts over.
+        if (_active >= 0 && _bedId[_active] == bedId && _bed[_active].Playing)
         {
             // Same decision: no restart. Gain can still move if the config was reloaded.
             _gain[_active] = targetGain;
