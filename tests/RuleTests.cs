@@ -247,6 +247,9 @@ public class RuleTests
         box.Start();
         Assert.Equal(1, box.Plays);
         Assert.Equal("b.wav", Game.Playing("Bed A"));
+        Game.Wait(2.5);   // the one playable track ends and plays again
+        Assert.Equal(2, box.Plays);
+        Assert.Equal("b.wav", Game.Playing("Bed B"));
     }
 
     public sealed class Locus { public double machinePresence; }
