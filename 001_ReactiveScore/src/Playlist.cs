@@ -67,8 +67,11 @@ public sealed class Playlist
             // A linear congruential step gives a new seed, so each wrap shuffles differently; int
             // overflow wraps silently outside a checked context. A new shuffled order never opens
             // with the id that closed the last one, so a skip always moves on.
-            if (_shuffle) { _seed = _seed * 1103515245 + 12345; Reorder(keepCurrent: false); }
-            if (_shuffle && _order.Count > 1 && _ids[_order[0]] == last) (_order[0], _order[1]) = (_order[1], _order[0]);
+            if (_shuffle)
+            {
+                _seed = _seed * 1103515245 + 12345; Reorder(keepCurrent: false);
+                if (_order.Count > 1 && _ids[_order[0]] == last) (_order[0], _order[1]) = (_order[1], _order[0]);
+            }
             _pos = 0;
         }
         return Current;
