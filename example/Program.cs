@@ -79,7 +79,7 @@ while ((line = Console.ReadLine()) != null)
             case "calm": foreach (var a in world.ActiveMap.GetSpawnedEntities<Agent>()) { a.Combat.AttackTarget = null; a.ActiveTask = null; } break;
             case "schedule":
                 world.WorldEventManager.ScheduledEventDec = Dec.Database<WorldEventDec>.List.First();
-                world.WorldEventManager.ScheduledEventTime = world.Time.CurrentTime.TotalHours % 24 + n[0];
+                world.WorldEventManager.ScheduledEventTime = (world.Time.CurrentTime.TotalHours + n[0]) % 24;
                 break;
             case "weather":
                 world.Weather.Ash = n[0];

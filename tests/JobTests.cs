@@ -94,6 +94,10 @@ public class JobTests
         Game.Wait(36);   // an hour of game time
         Assert.InRange(early, 0.25, 0.35);
         Assert.InRange(g.Director.Target.Dread, 0.45, 0.55);
+        w.Time.CurrentTime = TimeSpan.FromHours(22.5);   // late evening, the event just after midnight
+        w.WorldEventManager.ScheduledEventTime = 0.5;
+        Game.Wait(1);
+        Assert.InRange(g.Director.Target.Dread, 0.15, 0.25);
     }
 
     [Fact]
@@ -212,6 +216,9 @@ public class JobTests
         Game.Wav(Path.Combine(Game.MusicDir, "c.wav"), 5);
         g.Ctx.Run("Rescan my playlist");
         Assert.Contains("rescan -> 3", g.Log);
+        foreach (var f in new[] { "a.ogg", "b.wav", "c.wav" }) File.WriteAllText(Path.Combine(Game.MusicDir, f), "not audio");
+        g.Ctx.Run("Skip track (my playlist)");   // none loads: each is tried once, then the list waits
+        Assert.Equal(3, g.Log.Split("could not load").Length - 1);
     }
 
     [Fact]

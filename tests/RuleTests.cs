@@ -300,7 +300,7 @@ public class RuleTests
         Assert.Equal(0, quiet);
         w.WorldEventManager.ScheduledEventDec = Dec.Database<WorldEventDec>.Get("Eclipse");
         double now = w.Time.CurrentTime.TotalHours % 24;
-        var levels = new[] { 4.0, 1.5, -1.0 }.Select(h => { w.WorldEventManager.ScheduledEventTime = now + h; src.TryRead(out double x); return x; });
+        var levels = new[] { 4.0, 1.5, 0.0 }.Select(h => { w.WorldEventManager.ScheduledEventTime = now + h; src.TryRead(out double x); return x; });
         Assert.Equal(new[] { 0, 0.3, 0.6 }, levels.Select(x => Math.Round(x, 6)));
     }
 

@@ -37,8 +37,9 @@ public sealed class EventCountdownSource : IMoodSource
             // daily clock.
             double nowHours = w.Time.CurrentTime.TotalHours % 24.0;
             double eta = wem.ScheduledEventTime - nowHours;
-            // An event already due or past reads as full dread rather than going negative.
-            if (eta < 0.0) eta = 0.0;
+            // An hour earlier than now on the daily clock is the event's hour tomorrow (due after
+            // midnight), so the ramp runs over the hours that are really left.
+            if (eta < 0.0) eta += 24.0;
             // With WindowHours 3 and Cap 0.6, an event 1.5 h away gives 0.6 × (1 − 0.5) = 0.3, and
             // 3 h or more gives 0.
             target = Cap * Math.Max(0.0, Math.Min(1.0, 1.0 - eta / WindowHours));

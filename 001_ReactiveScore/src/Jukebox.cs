@@ -101,7 +101,7 @@ public sealed class Jukebox
 
     public void Skip() { if (_running) Advance(); }
 
-    private void Advance()
+    private void Advance(int tried = 0)
     {
         string id = _list.Next();
         // Empty list: Advance only logs, and playing resumes on the next Start or Skip.
@@ -109,9 +109,9 @@ public sealed class Jukebox
         if (!_files.TryGetValue(id, out string path)) return;
 
         AudioStream stream = Load(path);
-        // A file that will not load is skipped to the next track, only when there is another to
-        // try.
-        if (stream == null) { Log.Warn("jukebox: could not load " + path); if (_list.Count > 1) Advance(); return; }
+        // A file that will not load is skipped to the next track, only while there is another not
+        // yet tried.
+        if (stream == null) { Log.Warn("jukebox: could not load " + path); if (tried + 1 < _list.Count) Advance(tried + 1); return; }
 
         // The stream is registered under its id before PlayBed asks the sink to play that id.
         _sink.RegisterStream(id, stream);

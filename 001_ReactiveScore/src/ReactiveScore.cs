@@ -121,7 +121,7 @@ namespace ReactiveScore
         }
 
         public string Describe()
-            => _busIdx < 0 || _lowPass == null
+            => _busIdx < 0 || _lowPass == null || _distortion == null || _pitch == null
                 ? "decay: (no bus)"
                 : $"decay: doom clock={K:0.00} fx={(_effectsOn ? "on" : "off")} cutoff={_lowPass.CutoffHz:0}Hz drive={_distortion!.Drive:0.00} pitch={_pitch!.PitchScale:0.000}";
     }

@@ -404,7 +404,7 @@ public sealed class ReactiveScoreMod : IRenriMexModContext
         if (_director == null) return _pendingCooldowns ?? "";     //loaded but not yet built: keep the restore blob
         foreach (var kv in _director.ExportCooldowns())
             sb.Append(kv.Key).Append('=')
-              .Append(kv.Value.ToString("R"))   //round-trip double accuracy
+              .Append(kv.Value.ToString("R", System.Globalization.CultureInfo.InvariantCulture))   //round-trip double accuracy
               .Append(';');
         return sb.ToString();
     }
@@ -418,10 +418,8 @@ public sealed class ReactiveScoreMod : IRenriMexModContext
         foreach (var part in (blob ?? "").Split(';'))
         {
             int eq = part.IndexOf('=');
-            // TryParse here uses the current culture while the save side writes with
-            // ToString("R"), which also follows the current culture, so a blob is read back the
-            // same way it was written on the same machine.
-            if (eq > 0 && double.TryParse(part.Substring(eq + 1), out var v))
+            // Both sides use the invariant culture, so a save reads back the same under any locale.
+            if (eq > 0 && double.TryParse(part.Substring(eq + 1), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v))
                 dict[part.Substring(0, eq)] = v;
         }
         _director!.ImportCooldowns(dict);

@@ -125,7 +125,7 @@ public sealed class SongDecay
 
     public string Describe()
     {
-        if (_busIdx < 0 || _lowPass == null) return "decay: (no bus)";
+        if (_busIdx < 0 || _lowPass == null || _distortion == null || _pitch == null) return "decay: (no bus)";
         return $"decay: doom clock={K:0.00} fx={(_effectsOn ? "on" : "off")} cutoff={_lowPass.CutoffHz:0}Hz drive={_distortion.Drive:0.00} pitch={_pitch.PitchScale:0.000}";
     }
 }
