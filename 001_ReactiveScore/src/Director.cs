@@ -41,7 +41,7 @@ namespace ReactiveScore {
     }
 
     /// <summary>
-    /// The documented defaults, used only when no Score decs are parsed (§13.7: the dec system is the
+    /// The documented defaults, used only when no Score decs are parsed (the dec system is the
     /// schema; these are just a fully populated catalog to start from).
     /// Track ids are file stems; the file is looked up as {AssetsDir}/{id}.ogg.
     /// </summary>
@@ -227,7 +227,7 @@ namespace ReactiveScore {
 
     /// <summary>
     /// Selects the bed and schedules stingers from the mood vector. Pure engine: no Godot.
-    /// One bed at a time (§10.1); combat bed preempts unconditionally and is held to an exit edge.
+    /// One bed at a time; combat bed preempts unconditionally and is held to an exit edge.
     /// </summary>
     public sealed class ScoreDirector {
         public readonly ScoreConfig Config;
@@ -268,14 +268,14 @@ namespace ReactiveScore {
             ResetVector();
         }
 
-        /// <summary>Each source pushes an axis up toward its ceiling (§3.3); safety is derived (§3.2).</summary>
+        /// <summary>Each source pushes an axis up toward its ceiling; safety is derived.</summary>
         public void AddSource(IMoodSource source) {
             if (source.Axis == MoodAxis.Safety) throw new ArgumentException("safety is derived (§3.2); shape it with ISafetyShaping");
             _sources[(int)source.Axis].Add(source);
         }
         public void SetSafetyShaping(ISafetyShaping shaping) { _shaping = shaping; }
 
-        /// <summary>INV-1: untouched until engaged. Engage resets the vector to the floors.</summary>
+        /// <summary>Untouched until engaged. Engage resets the vector to the floors.</summary>
         public void Engage() { if (_engaged) return; _engaged = true; ResetVector();
             _currentBedId = null; _bedPlaySeconds = 0; _inCombat = false; _combatSecondsAtOrAboveEnter = 0; _secondsBelowExit = 0;
             _pendingStinger = null; _pendingBed = null; _sink.Engage(); }
@@ -292,10 +292,10 @@ namespace ReactiveScore {
             _target = _v;
         }
 
-        /// <summary>A viewpoint resolver (or the sheet) asks for a beat by the name it declared (§8).</summary>
+        /// <summary>A viewpoint resolver (or the sheet) asks for a beat by the name it declared.</summary>
         public void OnEvent(string eventName) {
             if (!_engaged || eventName == null) return;
-            if (!_events.TryGetValue(eventName, out EventMapping e)) return; // unknown events are ignored, not thrown (INV-2)
+            if (!_events.TryGetValue(eventName, out EventMapping e)) return; // unknown events are ignored, not thrown
             foreach (KeyValuePair<MoodAxis, double> imp in e.Impulses) ApplyImpulse(imp.Key, imp.Value);
             if (e.StingerId != null) RequestStinger(e.StingerId);
         }
@@ -312,14 +312,14 @@ namespace ReactiveScore {
             // A stinger is checked for cooldown both when it is requested and again when it is
             // emitted. Only one stinger is pending at a time, so a later request in the same tick
             // replaces an earlier one.
-            if (_lastFired.TryGetValue(stingerId, out double last2) && GameSeconds - last2 < s.CooldownSeconds) return;
+            if (_lastFired.TryGetValue(stingerId, out double last) && GameSeconds - last < s.CooldownSeconds) return;
             _pendingStinger = stingerId;
         }
 
-        /// <summary>Advance by exponential smoothing (frame-rate independent, §3.4) and re-select the bed.</summary>
+        /// <summary>Advance by exponential smoothing (frame-rate independent) and re-select the bed.</summary>
         public void Tick(double gameDelta) {
             if (gameDelta < 0) throw new ArgumentOutOfRangeException(nameof(gameDelta));
-            if (!_engaged) return;     // the one inert path (§3.11 INV-1)
+            if (!_engaged) return;     // the one inert path
             GameSeconds += gameDelta;
             // Smoothing and dwell advance only when time moves. Step with dt = 0 would leave the
             // vector unchanged anyway, but the guard also keeps the bed play time from growing.
@@ -333,7 +333,7 @@ namespace ReactiveScore {
         }
 
         void Integrate(double dt) {
-            // Non-derived axes: V_axis -> max(floor_axis, ceiling_axis). Sources are pure ceilings (§3.5).
+            // Non-derived axes: V_axis -> max(floor_axis, ceiling_axis). Sources are pure ceilings.
             for (int i = 0; i < MoodVector.Count; i++) {
                 MoodAxis a = (MoodAxis)i; if (a == MoodAxis.Safety) continue;
                 double ceiling = Config.Floor[i];
@@ -341,10 +341,10 @@ namespace ReactiveScore {
                 // floor is not clamped, and impulses are never clamped, so _v can exceed 1 until
                 // smoothing pulls it back.
                 foreach (IMoodSource src in _sources[i]) if (src.TryRead(out double c)) ceiling = Math.Max(ceiling, MoodVector.Clamp01(c));
-                _target[a] = ceiling;                        // INV-14 is structural: ceiling = max(floor, source)
+                _target[a] = ceiling;                        // ceiling = max(floor, source)
                 _v[a] = Step(_v[a], ceiling, dt, Config.Tau[i]);
             }
-            // Safety is derived (§3.2), maintained by smoothing too so standing in violence reads as dread (§10.4).
+            // Safety is derived, maintained by smoothing too so standing in violence reads as dread.
             double safety = 1.0 - Math.Max(_v.Violence, _v.Dread) - Config.LossWeight * _v.Loss;
             if (_shaping != null) safety *= MoodVector.Clamp01(_shaping.Factor());
             safety = MoodVector.Clamp01(safety);
@@ -366,12 +366,12 @@ namespace ReactiveScore {
 
         void SelectBed(double dt) {
             double v = _v.Violence;
-            // Combat preempts (§10.1): unconditional entry, exit on an edge with a hold and minimum-duration rule (INV-8).
+            // Combat preempts: unconditional entry, exit on an edge with a hold and minimum-duration rule.
             if (!_inCombat && v >= Config.CombatEnter) {
                 _inCombat = true; _combatSecondsAtOrAboveEnter = 0; _secondsBelowExit = 0;
                 Switch(FindBed(Config.CombatBedId), Config.CombatFadeInSeconds);
                 RequestStinger(Config.BreachStingerId);
-                return; // INV-7: holds are dwell-exempt
+                return; // holds are dwell-exempt
             }
             if (_inCombat) {
                 // Only time spent below CombatExit counts toward leaving. Any tick back at or
@@ -381,7 +381,7 @@ namespace ReactiveScore {
                 if (v >= Config.CombatEnter) { _combatSecondsAtOrAboveEnter += dt; _secondsBelowExit = 0; }
                 else if (v < Config.CombatExit) _secondsBelowExit += dt;
                 else _secondsBelowExit = 0;
-                if (_secondsBelowExit < Config.CombatExitHoldSeconds) return;  // INV-7: the combat bed holds across the hold window
+                if (_secondsBelowExit < Config.CombatExitHoldSeconds) return;  // the combat bed holds across the hold window
                 _inCombat = false;
                 // The all-clear plays only if violence stayed at or above CombatEnter for at least
                 // AllClearMinCombatSeconds in total. Brief skirmishes end silently.
@@ -410,7 +410,7 @@ namespace ReactiveScore {
             }
             // Reached only when every bed is the combat bed. The combat bed then keeps playing.
             if (best == null) return;
-            // INV-11: among beds within the margin of the winner's distance, the higher-safety bed is preferred.
+            // Among beds within the margin of the winner's distance, the higher-safety bed is preferred.
             BedProfile chosen = best;
             for (int i = 0; i < _beds.Count; i++) {
                 BedProfile bed = _beds[i];
@@ -423,7 +423,7 @@ namespace ReactiveScore {
             }
 
             double chosenDist = MoodVector.Distance(_v, chosen.Profile);
-            // INV-5: the first bed, or the bed after combat, fades in at once. INV-6: hysteresis + dwell otherwise.
+            // The first bed, or the bed after combat, fades in at once; hysteresis + dwell otherwise.
             if (current == null || current.Id == Config.CombatBedId) { Switch(chosen, Config.FadeInSeconds); return; }
             if (chosen == current) return;
             // Hysteresis: the chosen bed must beat the current one by more than Margin, and the
@@ -434,7 +434,7 @@ namespace ReactiveScore {
 
         void Switch(BedProfile bed, float fadeIn) {
             if (bed == null) return;
-            if (bed.Id == _currentBedId) return; // INV-16 at this layer: no stop-and-start
+            if (bed.Id == _currentBedId) return; // no stop-and-start
             // Only the latest request survives a tick. A second Switch in the same tick overwrites
             // the bed and the fade.
             _pendingBed = bed; _pendingFade = fadeIn;    // applied after emitting stingers so the duck has already been installed
@@ -457,13 +457,13 @@ namespace ReactiveScore {
             if (_lastFired.TryGetValue(id, out double last) && GameSeconds - last < s.CooldownSeconds) return;
             // Gap-exempt stingers skip the global spacing check, but they still refresh
             // _lastAnyFired, so they also delay the non-exempt stingers that come after them.
-            if (!s.ExemptFromGap && GameSeconds - _lastAnyFired < Config.StingerGapSeconds) return; // INV-9
+            if (!s.ExemptFromGap && GameSeconds - _lastAnyFired < Config.StingerGapSeconds) return; // the global gap
             _lastFired[id] = GameSeconds; _lastAnyFired = GameSeconds;
             _sink.FireStinger(id, s.DuckDb, s.DuckSeconds);
         }
 
         /// <summary>
-        /// INV-9 and INV-10 across load. Cooldown timestamps persist in game time so a stinger that fired five
+        /// Cooldowns and the global gap across load. Cooldown timestamps persist in game time so a stinger that fired five
         /// seconds before a save does not replay five seconds after it. Callers stash this with the save.
         /// </summary>
         public Dictionary<string, double> ExportCooldowns() {
