@@ -540,7 +540,7 @@ public sealed class ReactiveScoreMod : IRenriMexModContext
         /// Step 4 checks at 12 s and changes step at 22 s; this flag keeps the 12 s check from
         /// repeating on every tick in between.
         /// </summary>
-        int _step4;                       //the release check in step 4 runs once
+        int _releaseChecked;                       //the release check in step 4 runs once
 
         public void Step(ReactiveScoreMod m, double dt)
         {
@@ -589,11 +589,11 @@ public sealed class ReactiveScoreMod : IRenriMexModContext
                     }
                     break;
                 case 4: //All Clear, then the knobs
-                    if (_t > 12 && _step4 == 0)
+                    if (_t > 12 && _releaseChecked == 0)
                     {
                         Check(!dir.InCombat && bed == "Bed_Calm", $"All Clear -> Calm by 12 s ({bed})");
                         m._violence!.Force = null;             //afterwards independent (real query)
-                        _step4 = 1;
+                        _releaseChecked = 1;
                     }
                     if (_t > 22)
                     {
@@ -611,11 +611,11 @@ public sealed class ReactiveScoreMod : IRenriMexModContext
                         //the real production death path, through HealthTracker.Kill;
                         //DeathSource counts what it saw
                         int before = DeathSource.Count;
-                        string? ded = ReactiveScoreMod.KillOneColonist();
-                        Log.Info($"SMOKE: knobs cleared; killed {ded ?? "nobody"} through HealthTracker.Kill");
+                        string? killed = ReactiveScoreMod.KillOneColonist();
+                        Log.Info($"SMOKE: knobs cleared; killed {killed ?? "nobody"} through HealthTracker.Kill");
                         // Passes only if exactly one new death was counted between the kill and
                         // this check.
-                        Check(ded != null && DeathSource.Count == before + 1, $"the Agent.Kill postfix saw the death ({ded})");
+                        Check(killed != null && DeathSource.Count == before + 1, $"the Agent.Kill postfix saw the death ({killed})");
                         _step = 6; _t = 0; break;
                     }
                     break;

@@ -98,13 +98,13 @@ public sealed class SongDecay
             Log.Info($"decay: effects {(on ? "ENABLED" : "disabled")} (doom clock {K:0.00})");
         }
         if (!on) return;
-        float k2 = (float)K;
+        float frac = (float)K;
         // Example: K 0.5 gives k² 0.25, so cutoff = 20000 - 19100 × 0.25 = 15225 Hz; K 1 gives 900
         // Hz.
-        _lowPass.CutoffHz = Mathf.Lerp(20000, 900, k2 * k2);   // muffled, quadratic
-        _distortion.Drive = 0.6f * k2;                         // cassette fatigue
+        _lowPass.CutoffHz = Mathf.Lerp(20000, 900, frac * frac);   // muffled, quadratic
+        _distortion.Drive = 0.6f * frac;                         // cassette fatigue
         // At K 1 the pitch swings between 0.94 and 1.06, one cycle every 2π/0.7 ≈ 9 seconds.
-        _pitch.PitchScale = 1f - 0.06f * k2 * (float)Math.Sin(_t * 0.7); // wow flutter
+        _pitch.PitchScale = 1f - 0.06f * frac * (float)Math.Sin(_t * 0.7); // wow flutter
         // The Clock over the song - periodically, and only at high doom.
         if (K > 0.7 && songPlaying && _clock != null && _t - _lastOverlay >= ClockOverlayEverySeconds)
         {

@@ -43,20 +43,20 @@ public sealed class ViolenceSource : IMoodSource
             // agent.
             HashSet<FactionDec> factions = new HashSet<FactionDec>(live.Select(a => a.Faction));
             int n = 0;
-            foreach (Agent a1 in live)
+            foreach (Agent agent in live)
             {
                 // The combat target wins; the task target is the fallback when the agent has no
                 // combat target.
-                Entity tgt = a1.Combat?.AttackTarget ?? a1.ActiveTask?.AttackTarget;  // engaged
+                Entity tgt = agent.Combat?.AttackTarget ?? agent.ActiveTask?.AttackTarget;  // engaged
                 // A target of the agent's own faction, or a dead or downed one, does not make the
                 // attacker a combatant.
-                if (tgt is Agent t && !t.IsDeadOrDowned && t.Faction != null && t.Faction != a1.Faction && w.FactionManager.IsRelationshipHostile(a1.Faction, t.Faction)) { n++; continue; }
+                if (tgt is Agent t && !t.IsDeadOrDowned && t.Faction != null && t.Faction != agent.Faction && w.FactionManager.IsRelationshipHostile(agent.Faction, t.Faction)) { n++; continue; }
                 // Idling in combat stance counts only while some other faction on the map is
                 // hostile; the break keeps each agent counted once.
-                if (a1.ActiveTask is TaskCombatIdle)                                  // ordered
+                if (agent.ActiveTask is TaskCombatIdle)                                  // ordered
                 {
                     foreach (FactionDec f in factions)
-                        if (f != a1.Faction && w.FactionManager.IsRelationshipHostile(a1.Faction, f)) { n++; break; }
+                        if (f != agent.Faction && w.FactionManager.IsRelationshipHostile(agent.Faction, f)) { n++; break; }
                 }
             }
             LastCombatants = n;
