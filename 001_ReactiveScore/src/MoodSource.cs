@@ -72,7 +72,6 @@ public sealed class WeatherSource : IMoodSource
         foreach (BedProfile b in beds)
         {
             if (b == null) continue;
-            _ = b.Profile;
             if (b.Profile.Ash > 0) return true;
         }
         return false;

@@ -494,7 +494,6 @@ public sealed class NativeSink : IMusicSink
         double speed = frameDelta * (target < _duckCur ? 4.0 : 0.67);   // 0.15s down, 1.5s up
         _duckCur = target < _duckCur ? Math.Max(target, _duckCur - speed)
                                      : Math.Min(target, _duckCur + speed);
-        double duck = _duckCur;
 
         // A song, or a bed with takes: swap OverlapSeconds before the stream ends, so the next one
         // fades in under the tail of this one.
@@ -524,7 +523,7 @@ public sealed class NativeSink : IMusicSink
             }
 
             // Linear product, dB once at the end.
-            double lin = _gain[i] * _alpha[i] * duck * MasterGain;
+            double lin = _gain[i] * _alpha[i] * _duckCur * MasterGain;
             // Gains at or below 0.0001 (-80 dB) are floored to -80 dB instead of approaching
             // negative infinity.
             p.VolumeDb = lin <= 0.0001 ? -80f : Mathf.LinearToDb((float)lin);

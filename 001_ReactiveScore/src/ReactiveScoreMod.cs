@@ -131,7 +131,7 @@ public sealed class ReactiveScoreMod : IRenriMexModContext
             _sink.MasterGain = (float)(_volume.Number / 100.0);
             _jukebox.Shuffle = _shuffle.Bool;
             // Set before any build: LoadSongs at world-active reads this flag.
-            _sink.SongsEnabled = _songsOn.Bool;                //before any build: LoadSongs runs at build and reads this
+            _sink.SongsEnabled = _songsOn.Bool;
             ctx.AddPlayerCommand("Reactive Score", "Rescan my playlist", () =>
                 Log.Info($"rescan -> {_jukebox.Rescan()}"));
             ctx.AddPlayerCommand("Reactive Score", "Skip track (my playlist)", () => _jukebox.Skip());
@@ -492,7 +492,7 @@ public sealed class ReactiveScoreMod : IRenriMexModContext
                     hostiles++;
                     // Only the first six hostiles are listed by faction and task; the count covers
                     // all of them.
-                    if (hostiles <= 6) sb.Append(((Dec.Dec)a.Faction).DecName).Append(':').Append(a.ActiveTask?.GetType().Name ?? "-").Append(' ');
+                    if (hostiles <= 6) sb.Append(a.Faction.DecName).Append(':').Append(a.ActiveTask?.GetType().Name ?? "-").Append(' ');
                 }
             }
             int idle = 0;
